@@ -1,8 +1,8 @@
 using System;
 using System.IO;
-using Ixnetro.Library.Configuration;
-using Ixnetro.Library.Extensions;
-using Ixnetro.Library.Interface;
+using IXNETRO.Library.Configuration;
+using IXNETRO.Library.Interface;
+using IXNETRO.Library.Web.Converters;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

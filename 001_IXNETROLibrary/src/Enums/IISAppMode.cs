@@ -1,0 +1,8 @@
+namespace IXNETRO.Library.Enums
+{
+    public enum IISAppMode
+    {
+        Integrated,
+        Classic
+    }
+}

@@ -1,0 +1,9 @@
+namespace IXNETRO.Library.Enums
+{
+    public enum IISType
+    {
+        Site,
+        Application,
+        VirtualDirectory
+    }
+}

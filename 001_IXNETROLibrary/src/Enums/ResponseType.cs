@@ -1,0 +1,10 @@
+namespace IXNETRO.Library.Enums
+{
+    public enum ResponseType
+    {
+        Json,
+        JsonP,
+        Text,
+        Xml
+    }
+}
