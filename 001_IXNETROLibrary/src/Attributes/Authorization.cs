@@ -66,10 +66,10 @@ namespace IXNETRO.Library.Attributes
         public override bool IXNETROBeforeExecution(MethodInfo method, BLL.ILHelper il)
         {
             var bindAttr = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            // Emits code that stores the IsAuthorized result and jumps past the fallback when it
-            // is true.
+            // Emits code that calls IsAuthorized on a new Authorization, stores the result and
+            // jumps past the fallback when it is true.
             il.CreateLocalVar("IXNETRO.IsAuthorized", typeof(bool), false)
-                .LoadVar("IXNETRO.IsAuthorized")
+                .NewObject(typeof(Authorization))
                 .InvokeMethod(typeof(Authorization), "IsAuthorized", bindAttr)
                 .SetVar("IXNETRO.IsAuthorized")
                 .LoadVar("IXNETRO.IsAuthorized")

@@ -49,6 +49,12 @@ namespace IXNETRO.Library.BLL
             return this;
         }
 
+        public ILHelper NewObject(Type type)
+        {
+            m_il.Emit(OpCodes.Newobj, type.GetConstructor(Type.EmptyTypes));
+            return this;
+        }
+
         public ILHelper InvokeMethod(MethodInfo method)
         {
             m_il.Emit(method.IsStatic ? OpCodes.Call : OpCodes.Callvirt, method);
