@@ -84,10 +84,10 @@ namespace IXNETRO.Library.Web
                         string websiteID = string.Empty;
 
                         strIISPath = IISCall + hostname + WEBSERVICE;
-                        // The site ID is looked up by the directoryName argument. If no site
+                        // The site ID is looked up by the parent site's name. If no site
                         // matches, the ID is empty and the path becomes ".../W3SVC/" followed by
                         // any parent directory.
-                        websiteID = GetWebSiteID(strIISPath, directoryName);
+                        websiteID = GetWebSiteID(strIISPath, parentWebSiteName);
                         strIISPath = strIISPath + "/" + websiteID + (string.IsNullOrEmpty(parentDirectory) ? string.Empty : "/" + parentDirectory);
                     }
                 }
@@ -327,7 +327,8 @@ namespace IXNETRO.Library.Web
             // check is made on the W3SVC root alone.
             if (type == IXNETRO.Library.Enums.IISType.VirtualDirectory || type == IXNETRO.Library.Enums.IISType.Application)
             {
-                directoryPath = (siteOrDirectory.ParentDirectoryName.IsNullOrEmpty_IXNETRO(true) ? "" : siteOrDirectory.ParentDirectoryName + @"/") + siteOrDirectory.DirectoryName;
+                // GenerateIISPath already ends with the parent directory.
+                directoryPath = siteOrDirectory.DirectoryName;
             }
             string strIISPath = GenerateIISPath(siteOrDirectory, type, IISVersionNumber);
             if (!directoryPath.IsNullOrEmpty_IXNETRO(true))
