@@ -12,8 +12,18 @@ namespace IXNETRO.Library.Web.Ajax
         private RequestType m_requestType = RequestType.Post;
         private ResponseType m_responseType = ResponseType.Json;
         private bool m_generateJavaScriptMethod = true;
+        private string m_callName = "";
 
-        public string CallName { get; set; }
+        /// <summary>
+        /// The name that reaches the method when UseVirtualName is set; never null, as the handler
+        /// compares it with every request's call name.
+        /// </summary>
+        public string CallName
+        {
+            get { return m_callName; }
+            set { m_callName = value ?? ""; }
+        }
+
         public bool UseVirtualName { get; set; }
         public bool IgnoreNullData { get; set; }
         public bool Indented { get; set; }

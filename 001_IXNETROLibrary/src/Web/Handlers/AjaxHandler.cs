@@ -230,7 +230,7 @@ namespace IXNETRO.Library.Web.Handlers
 
 
                 HtmlTextWriter textWriter = new HtmlTextWriter(TextWriter.Null);
-                Services.Cache.Remove(IXNETROAjaxCacheType.AjaxHashType, cacheKey);
+                Services.Cache.Remove(IXNETROAjaxCacheType.AjaxHashListScript, cacheKey);
                 // Rendering to TextWriter.Null discards the markup; the control's side effect is
                 // to refill the script caches, which are read back below.
                 ajaxScriptsControl.RenderControl(textWriter);
@@ -412,6 +412,7 @@ namespace IXNETRO.Library.Web.Handlers
                                     {
                                         AddHeaderIXNETRO("Method_Found", "Method found at " + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fffff"));
                                         var prts = method.GetParameters().Where(mt => !mt.IsRetval).OrderBy(mt => mt.Position).Select(mt => new IXNETRO.Library.Entities.Parameter(mt.Name, "", mt.Position, mt.ParameterType.Name, mt.ParameterType)).ToList();
+                                        ixnetroAjxWebPropt.Parameters = prts;
                                         var ajxConfig = method.GetCustomAttributes(typeof(AjaxMethod), true).Select<object, AjaxMethod>(i => i as AjaxMethod).First();
                                         encontrado = true;
                                         GetWebParameters(context, ajxConfig, true, ref ixnetroAjxWebPropt);
@@ -632,6 +633,8 @@ namespace IXNETRO.Library.Web.Handlers
             // Static invoke only: the null target means every matched method must be static, or
             // Invoke throws and the outer catch reports it as an error header.
             var retorno = method.Invoke(null, parameters); //Aqui eu chamo o webservice
+            foreach (CacheResult cacheResult in functionVerificatoins.OfType<CacheResult>())
+                Services.Cache.Add(cacheResult.ContainerType, retorno, CacheResult.GetKeyPrefix(method) + CacheResult.GetKey(parameters));
             return retorno;
         }
 

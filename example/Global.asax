@@ -1,0 +1,1 @@
+<%@ Application Inherits="Example.Global" Language="C#" %>
