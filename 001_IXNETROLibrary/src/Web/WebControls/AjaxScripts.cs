@@ -329,6 +329,12 @@ function __MTNtoSource(obj, debug)
 
                 if (Services.Cache.ContainsKey(Enums.IXNETROAjaxCacheType.AjaxHashListScript, cacheKey))
                 {
+                    if (!JqueryPath.IsNullOrEmpty_IXNETRO(true))
+                    {
+                        writer.Write(@"
+<script type= 'text/javascript' language='javascript' src='" + JqueryPath + @"'></script>");
+                    }
+
                     writer.Write(@"
 <script src='" + parmNameJsServer + @"' type= 'text/javascript' language='javascript' ></script>");
                     return;
@@ -736,7 +742,7 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
             strScripts.Append(lineBreak2 + "var l_ixnetro_iframe = " + _jqueryprefix + "(\"" + "<iframe src=\'javascript:false;\' style=\'display:none\' width=\'0\' heigth=\'0\' id=\'\" + l_ixnetro_iFrameId + \"\' name=\'" + IframeTargetId + "\' /> \");");
             strScripts.Append(lineBreak2 + _jqueryprefix + "(l_ixnetro_iframe).hide(0);");
 
-            strScripts.Append(lineBreak2 + _jqueryprefix + "(l_ixnetro_iframe).end().appendTo(\'body\');");
+            strScripts.Append(lineBreak2 + _jqueryprefix + "(l_ixnetro_iframe).appendTo(\'body\');");
 
             var retValue = "";
 
@@ -762,7 +768,7 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
             strScripts.Append(lineBreak2 + _jqueryprefix + "(l_ixnetro_iframe).load(function(){ " + lineBreak4 + retValue + lineBreak4 + "});");
             strScripts.Append(lineBreak2 + "var l_ixnetro_formId = '" + formid + @"' + l_ixnetro_callbackToId;");
             strScripts.Append(lineBreak2 + "var l_ixnetro_form = " + _jqueryprefix + "(\"" + "<form id=\'\" + l_ixnetro_formId + \"\' action=\'\" + l_ixnetro_url + \"\' method=\'post\' enctype=\'multipart/form-data\' target=\'" + IframeTargetId + "\' style=\'display:none\'> </form>\");");
-            strScripts.Append(lineBreak2 + _jqueryprefix + "(l_ixnetro_form).end().appendTo(\'body\');");
+            strScripts.Append(lineBreak2 + _jqueryprefix + "(l_ixnetro_form).appendTo(\'body\');");
             strScripts.Append(parameters.ToString());
             strScripts.Append(lineBreak2 + "l_ixnetro_form.submit();");
             strScripts.Append(lineBreak2 + _jqueryprefix + "(l_ixnetro_form).remove();");
@@ -848,7 +854,7 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
 
                 strScripts.AppendFormat(lineBreak2 + "var l_ixnetro_strHead = 'head';");
 
-                strScripts.Append(lineBreak2 + _jqueryprefix + "(\"" + "<script type=\'text/javascript\' />\").attr(\'src\',  l_ixnetro_url).end().appendTo(l_ixnetro_strHead).remove();");
+                strScripts.Append(lineBreak2 + _jqueryprefix + "(\"" + "<script type=\'text/javascript\' />\").attr(\'src\',  l_ixnetro_url).appendTo(l_ixnetro_strHead).remove();");
             }
             else
             {
@@ -899,7 +905,7 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
             var method = htmlInput + inputField;
 
             strScriptsAux.Append(lineBreak2 + "var " + method + " = " + _jqueryprefix + "(\"" + "<input type=hidden\'\' name=\'" + inputField + "\' id\'" + method + "\' value=\'" + nameOfMethod + "\' /> \");");
-            strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + method + ").end().appendTo(l_ixnetro_form);");
+            strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + method + ").appendTo(l_ixnetro_form);");
 
             foreach (var parameter in parameters.OrderBy(i => i.Position))
             {
@@ -922,7 +928,7 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
                     strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "New  = " + _jqueryprefix + "(" + htmlinput + ").clone();");
                     strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").before(" + htmlinput + "New);");
                     strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").attr(\'name\',\'" + parameter.Name + "\');");
-                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").end().appendTo( l_ixnetro_form);");
+                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").appendTo( l_ixnetro_form);");
                 }
                 else if (!parameter.TypeName.IsPrimitive_IXNETRO())
                 {
@@ -934,12 +940,12 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
                     strScriptsAux.Append(lineBreak3 + lReferenceVariable + @" = __MTNtoSource(" + parameter.Name + ");" + lineBreak2 + "}");
                     strScriptsAux.Append(lineBreak2 + "else " + lineBreak3 + lReferenceVariable + @"= " + parameter.Name + @";");
                     strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + htmlinput + "\' value=\'\" + " + lReferenceVariable + " + \"\' />\");");
-                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").end().appendTo( l_ixnetro_form);");
+                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").appendTo( l_ixnetro_form);");
                 }
                 else
                 {
                     strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + htmlinput + "\' value=\'\" + " + parameter.Name + " + \"\' />\");");
-                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").end().appendTo( l_ixnetro_form);");
+                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").appendTo( l_ixnetro_form);");
                 }
             }
 
