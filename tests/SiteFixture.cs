@@ -14,6 +14,7 @@ namespace IXNETRO.Library.Tests
     public class SiteFixture : IDisposable
     {
         public readonly string BaseUrl;
+        public readonly string TestsFolder;
         public readonly HttpClient Client = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.None });
         private readonly string m_example;
 
@@ -23,6 +24,7 @@ namespace IXNETRO.Library.Tests
             while (!File.Exists(Path.Combine(root.FullName, "example", "start.sh")))
                 root = root.Parent;
             m_example = Path.Combine(root.FullName, "example");
+            TestsFolder = Path.Combine(root.FullName, "tests");
             Directory.CreateDirectory(Path.Combine(m_example, "bin"));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SiteServices.dll"), Path.Combine(m_example, "bin", "SiteServices.dll"), true);
 

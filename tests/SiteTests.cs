@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -30,14 +29,6 @@ namespace IXNETRO.Library.Tests
             return m_site.Client.SendAsync(request).Result;
         }
 
-        private string Post(string pathAndQuery, params string[] fields)
-        {
-            var form = new List<KeyValuePair<string, string>>();
-            for (var i = 0; i < fields.Length; i += 2)
-                form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
-            return Send(HttpMethod.Post, pathAndQuery, new FormUrlEncodedContent(form)).Content.ReadAsStringAsync().Result;
-        }
-
         private static string Header(HttpResponseMessage response, string name)
         {
             IEnumerable<string> values;
@@ -48,18 +39,6 @@ namespace IXNETRO.Library.Tests
         public void GetCallAnswersJson()
         {
             Assert.Equal("5", m_site.Get("Calc.ajax?IXNETROAjaxCallName=Sum&a=2&b=3"));
-        }
-
-        [Fact]
-        public void PostFormAndMultipartBindTheirParameters()
-        {
-            Assert.Equal("\"Ann: 3.5\"", Post("Calc.ajax", "IXNETROAjaxCallName", "Total", "order", "{\"Customer\":\"Ann\",\"Prices\":[1.5,2]}"));
-
-            var multipart = new MultipartFormDataContent();
-            multipart.Add(new StringContent("Upload"), "IXNETROAjaxCallName");
-            multipart.Add(new StringContent("photo"), "note");
-            multipart.Add(new ByteArrayContent(new byte[] { 1, 2, 3 }), "file", "a.png");
-            Assert.Equal("\"photo: a.png (3 bytes)\"", Send(HttpMethod.Post, "Calc.ajax", multipart).Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
@@ -148,38 +127,49 @@ namespace IXNETRO.Library.Tests
             Assert.Contains("IXNETRO.Checks.Twice", m_site.Get(query + "shop"));
         }
 
-        [Fact]
-        public void PageProxiesCallTheHandler()
+        // Runs a page's proxies in jsdom against the real jQuery (proxies.js) and reads what they did.
+        private JObject RunPage(string pathAndQuery)
         {
-            var page = m_site.Get("Default.aspx");
-            Assert.Contains("src='http://ajax.googleapis.com/ajax/libs/jquery/1.4.2/jquery.min.js'", page);
-            Assert.Contains("IXNETRO.Calc.Upload = function(fileId,note,l_ixnetro_callback)", page);
-            Assert.Contains("enctype='multipart/form-data'", page);
-
-            // The page's scripts run in node against a jQuery that records the requests they make.
-            var scripts = string.Join("\n", Regex.Matches(page, @"<script type= 'text/javascript' language='javascript' >(.*?)</script>|<script type=""text/javascript"">(.*?)</script>", RegexOptions.Singleline)
-                .Cast<Match>().Select(m => m.Groups[1].Value + m.Groups[2].Value));
-            var harness = "var calls = [];\n"
-                + "var jQuery = function() { var o = { attr: function(k, v) { calls.push(['get', v]); return o; }, end: function() { return o; }, appendTo: function() { return o; }, remove: function() { return o; } }; return o; };\n"
-                + "jQuery.ajaxSetup = function() {};\n"
-                + "jQuery.get = function(url) { calls.push(['get', url]); };\n"
-                + "jQuery.post = function(url, data) { calls.push(['post', url, data]); };\n"
-                + "var document = { getElementById: function() { return {}; } };\n"
-                + scripts + "\nconsole.log(JSON.stringify(calls));";
-            var file = Path.GetTempFileName();
-            File.WriteAllText(file, harness);
-            var node = Process.Start(new ProcessStartInfo("node", file) { UseShellExecute = false, RedirectStandardOutput = true });
-            var calls = JArray.Parse(node.StandardOutput.ReadToEnd());
-            node.WaitForExit();
-
-            var answers = calls.Select(call => (string)call[0] == "get"
-                ? m_site.Client.GetStringAsync((string)call[1]).Result
-                : Post(((string)call[1]).Substring(m_site.BaseUrl.Length), ((JObject)call[2]).Properties().SelectMany(p => new[] { p.Name, (string)p.Value }).ToArray()));
-            Assert.Equal(new[] { "5", "\"Ann: 3.5\"", "/**/IXNETRO.Calc.HelloRetCall(\"Hello, Bob\")" }, answers.ToArray());
+            var info = new ProcessStartInfo("node", "\"" + m_site.TestsFolder + "/proxies.js\" \"" + m_site.BaseUrl + pathAndQuery + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var node = Process.Start(info))
+            {
+                var output = node.StandardOutput.ReadToEnd();
+                node.WaitForExit();
+                return JObject.Parse(output);
+            }
         }
 
         [Fact]
-        public void PageHonoursModulesMethodsMinifyAndJsInServer()
+        public void PageProxiesCallTheHandlerByGetPostJsonPAndForm()
+        {
+            var page = RunPage("Default.aspx");
+            Assert.Equal(new[] { "5", "Ann: 3.5", "Hello, Bob" }, new[] { (string)page["sum"], (string)page["total"], (string)page["hello"] });
+
+            // jsdom does not send a submitted form: the test posts the one that Upload submitted, with a file in its file input.
+            var form = page["form"];
+            Assert.True((bool)form["inPage"]);
+            Assert.True((bool)form["targetInPage"]);
+            var multipart = new MultipartFormDataContent();
+            foreach (var field in form["fields"])
+            {
+                if ((string)field["type"] == "file")
+                    multipart.Add(new ByteArrayContent(new byte[] { 1, 2, 3 }), (string)field["name"], "a.png");
+                else
+                    multipart.Add(new StringContent((string)field["value"]), (string)field["name"]);
+            }
+            Assert.Equal("\"photo: a.png (3 bytes)\"", m_site.Client.PostAsync((string)form["action"], multipart).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void JsInServerPageRunsItsProxiesWhenRenderedFromTheCache()
+        {
+            const string page = "Default.aspx?UseJsInServer=true&Modules=Calc&cacheKey=proxy-page";
+            Assert.Equal("5", (string)RunPage(page)["sum"]);
+            Assert.Equal("5", (string)RunPage(page)["sum"]);
+        }
+
+        [Fact]
+        public void PageHonoursModulesMethodsAndMinify()
         {
             var filtered = m_site.Get("Default.aspx?Modules=Checks&Methods=Plain|post|json,Twice");
             Assert.DoesNotContain("IXNETRO.Calc.Sum =", filtered);
@@ -188,11 +178,6 @@ namespace IXNETRO.Library.Tests
             Assert.Contains("var l_ixnetro_data2Send  = {IXNETROAjaxCallName:'Plain',text:text};", filtered);
 
             Assert.Contains("IXNETRO.Calc.Sum=function(", m_site.Get("Default.aspx?Minify=true&Modules=Calc"));
-
-            var tag = Regex.Match(m_site.Get("Default.aspx?UseJsInServer=true&Modules=Calc&cacheKey=page-key"), "<script src='([^']*)'").Groups[1].Value;
-            Assert.Equal("IXNETROScripts.ajax?cacheKey=page-key&Modules=Calc", tag);
-            // Scripts are cached by the names they hold, so this may be the minified one.
-            Assert.Contains("IXNETRO.Calc.Sum", m_site.Get(tag));
         }
 
         [Fact]
