@@ -142,8 +142,16 @@ namespace IXNETRO.Library.Tests
         [Fact]
         public void PageProxiesCallTheHandlerByGetPostJsonPAndForm()
         {
-            var page = RunPage("Default.aspx");
+            // The proxies call the page's folder, whatever its query string holds.
+            var page = RunPage("Default.aspx?from=it's/home");
             Assert.Equal(new[] { "5", "Ann: 3.5", "Hello, Bob" }, new[] { (string)page["sum"], (string)page["total"], (string)page["hello"] });
+            Assert.DoesNotContain("it's", m_site.Get("Default.aspx?from=it's/home"));
+
+            // The serializer behind object parameters writes JSON that the handler reads.
+            var source = JObject.Parse((string)page["source"]);
+            Assert.Equal("say \"hi\"\n", (string)source["Text"]);
+            Assert.Equal(JTokenType.Null, source["Empty"].Type);
+            Assert.Equal(JTokenType.Null, source["List"][1].Type);
 
             // jsdom does not send a submitted form: the test posts the one that Upload submitted, with a file in its file input.
             var form = page["form"];
@@ -157,7 +165,7 @@ namespace IXNETRO.Library.Tests
                 else
                     multipart.Add(new StringContent((string)field["value"]), (string)field["name"]);
             }
-            Assert.Equal("\"photo: a.png (3 bytes)\"", m_site.Client.PostAsync((string)form["action"], multipart).Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal("\"Tom's photo: a.png (3 bytes)\"", m_site.Client.PostAsync((string)form["action"], multipart).Result.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]

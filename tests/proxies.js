@@ -1,7 +1,7 @@
 // Loads a page of the example site in jsdom with the real jQuery, served in place of the CDN copy
 // that the AjaxScripts control links, lets the page's proxies run, calls the Upload proxy on a
-// file input, and prints what the callbacks put into the page and the form that Upload submitted
-// (jsdom sends no form). Errors go to stderr.
+// file input, and prints what the callbacks put into the page, the form that Upload submitted
+// (jsdom sends no form) and what the page's serializer makes of an object. Errors go to stderr.
 // Usage: node proxies.js <page url>
 const fs = require('fs');
 const { JSDOM, ResourceLoader } = require('jsdom');
@@ -35,7 +35,7 @@ class Loader extends ResourceLoader {
     file.id = 'photo';
     document.body.appendChild(file);
     try {
-        window.IXNETRO.Calc.Upload('photo', 'photo', function () { });
+        window.IXNETRO.Calc.Upload('photo', "Tom's photo", function () { });
     } catch (e) {
         console.error(e);
     }
@@ -43,6 +43,12 @@ class Loader extends ResourceLoader {
     for (let i = 0; i < 100 && !(text('sum') && text('total') && text('hello')); i++) {
         await new Promise(resolve => setTimeout(resolve, 100));
     }
-    console.log(JSON.stringify({ sum: text('sum'), total: text('total'), hello: text('hello'), form }));
+    let source;
+    try {
+        source = window.eval(`__MTNtoSource({ Text: 'say "hi"\\n', Empty: null, List: [1, null] })`);
+    } catch (e) {
+        source = String(e);
+    }
+    console.log(JSON.stringify({ sum: text('sum'), total: text('total'), hello: text('hello'), form, source }));
     window.close();
 })();

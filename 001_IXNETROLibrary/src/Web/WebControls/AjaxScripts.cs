@@ -52,10 +52,10 @@ function __MTNtoSource(obj, debug)
             }
             function Escape(strValue)
             {
-                return strValue.replace(/[\x00-\x1F\\]/g, function(x) {  if (x == ""'"" || x == ""\\"") return ""\\"" + x; return ""\\x"" + ToHex(String.charCodeAt(x, 0)); })
+                return strValue.replace(/[\x00-\x1F\\""]/g, function(x) {  if (x == '""' || x == ""\\"") return ""\\"" + x; return ""\\u00"" + ToHex(x.charCodeAt(0)); })
             }
 
-            var indent;
+            var indent, indentValue;
             if ((debug == null || debug == undefined || debug == false) && debug != '')
             {
                 indentValue = '';
@@ -64,6 +64,7 @@ function __MTNtoSource(obj, debug)
             else
             {
                 indent = '\n';
+                indentValue = '\t';
             }
             
 
@@ -91,7 +92,7 @@ function __MTNtoSource(obj, debug)
                     return result;
                 }
                 var result = '';
-                if (typeof obj == 'object')
+                if (obj !== null && typeof obj == 'object')
                 {
                     result += indent + '{';
                     var j = 0;
@@ -125,7 +126,7 @@ function __MTNtoSource(obj, debug)
             {
                 if (_hostname == null)
                 {
-                    _hostname = Context.Request.Url.AbsoluteUri;
+                    _hostname = Context.Request.Url.GetLeftPart(UriPartial.Path).Replace("'", "%27");
                     _hostname = _hostname.Substring(0, _hostname.LastIndexOf('/'));
                 }
                 return _hostname;
@@ -553,7 +554,7 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
 
                     try
                     {
-                        if (Parameter.GetCompanyToIgnore.Where(company => company.Contains(modulo.Company.ToLower())).Count() > 0 && !string.IsNullOrEmpty(modulo.Company.Trim()))
+                        if (modulo != null && Parameter.GetCompanyToIgnore.Where(company => company.Contains(modulo.Company.ToLower())).Count() > 0 && !string.IsNullOrEmpty(modulo.Company.Trim()))
                         {
                             continue;
                         }
@@ -575,7 +576,13 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
 
                 foreach (var asm in assemblies)
                 {
-                    foreach (Type objType in asm.GetTypes())
+                    Type[] asmTypes = null;
+                    try { asmTypes = asm.GetTypes(); }
+                    catch { }
+                    if (asmTypes == null)
+                        continue;
+
+                    foreach (Type objType in asmTypes)
                     {
                         if (objType.GetCustomAttributes(typeof(AjaxAtribute), true).Length > 0)
                         {
@@ -939,12 +946,12 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
                     strScriptsAux.Append(lineBreak2 + "if(typeof " + parameter.Name + " !== 'string')" + lineBreak2 + "{");
                     strScriptsAux.Append(lineBreak3 + lReferenceVariable + @" = __MTNtoSource(" + parameter.Name + ");" + lineBreak2 + "}");
                     strScriptsAux.Append(lineBreak2 + "else " + lineBreak3 + lReferenceVariable + @"= " + parameter.Name + @";");
-                    strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + htmlinput + "\' value=\'\" + " + lReferenceVariable + " + \"\' />\");");
+                    strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + htmlinput + "\' />\").val(" + lReferenceVariable + ");");
                     strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").appendTo( l_ixnetro_form);");
                 }
                 else
                 {
-                    strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + htmlinput + "\' value=\'\" + " + parameter.Name + " + \"\' />\");");
+                    strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + htmlinput + "\' />\").val(" + parameter.Name + ");");
                     strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").appendTo( l_ixnetro_form);");
                 }
             }
