@@ -45,7 +45,7 @@ namespace IXNETRO.Library.Web.Handlers
                 if (_listAjaxMethodItem == null)
                 {
                     Errors = new List<string>();
-                    _listAjaxMethodItem = new List<AjaxMethodItem>();
+                    var _return = new List<AjaxMethodItem>();
                     foreach (var asm in ListOfAssembly.Distinct())
                     {
                         IEnumerable<Type> types = null;
@@ -87,7 +87,7 @@ namespace IXNETRO.Library.Web.Handlers
                                     // produce the same key, such as "AB"+"C" and "A"+"BC".
                                     ajaxMethodItem.Key = a.AjaxAtribute.WebName.Trim() + methodName;
 
-                                    _listAjaxMethodItem.Add(ajaxMethodItem);
+                                    _return.Add(ajaxMethodItem);
                                 }
                             }
                         }
@@ -98,6 +98,7 @@ namespace IXNETRO.Library.Web.Handlers
                             Errors.Add("Error:" + ex.Message);
                         }
                     }
+                    _listAjaxMethodItem = _return;
                 }
                 return _listAjaxMethodItem;
             }
@@ -116,17 +117,16 @@ namespace IXNETRO.Library.Web.Handlers
                     // Dynamic in-memory assemblies are excluded; they have no manifest scope name
                     // that can be used here.
                     IEnumerable<Assembly> myAssemblies = (from i in AppDomain.CurrentDomain.GetAssemblies() where i.ManifestModule.ScopeName != "RefEmit_InMemoryManifestModule" select i);
-                    _listOfAssembly = new List<Assembly>();
+                    var _return = new List<Assembly>();
                     foreach (var asm in myAssemblies.Distinct())
                     {
                         AssemblyCompanyAttribute modulo = asm.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false).FirstOrDefault() as AssemblyCompanyAttribute;
                         try
                         {
                             var lst = IXNETRO.Library.BLL.Parameter.GetCompanyToIgnore;
-                            // An assembly without AssemblyCompanyAttribute makes modulo null,
-                            // which throws here; the catch below then skips that assembly
-                            // silently.
-                            if (lst.Where(company => modulo.Company.ToLower().Contains(company)).Count() > 0 && !string.IsNullOrEmpty(modulo.Company.Trim()))
+                            // An assembly without AssemblyCompanyAttribute has no company to
+                            // ignore, so only the assembly list below can leave it out.
+                            if (modulo != null && lst.Where(company => modulo.Company.ToLower().Contains(company)).Count() > 0 && !string.IsNullOrEmpty(modulo.Company.Trim()))
                                 continue;
 
                             // A non-empty assembly list acts as a whitelist matched by substring
@@ -136,15 +136,16 @@ namespace IXNETRO.Library.Web.Handlers
                             {
                                 var lst2 = IXNETRO.Library.BLL.Parameter.GetAssemblies;
                                 if (lst2.Where(assembly => asm.GetName().Name.ToLower().Contains(assembly)).Count() > 0)
-                                    _listOfAssembly.Add(asm);
+                                    _return.Add(asm);
                             }
                             else
-                                _listOfAssembly.Add(asm);
+                                _return.Add(asm);
                         }
                         catch
                         {
                         }
                     }
+                    _listOfAssembly = _return;
                 }
 
                 return _listOfAssembly;
@@ -554,7 +555,7 @@ namespace IXNETRO.Library.Web.Handlers
 
                     // The call name and callback fields are routing data and are not passed to the
                     // method as parameters.
-                    if (!fieldName.Equals(callNameFieldName) && !fieldName.Equals(callbackFieldName))
+                    if (fieldName != null && !fieldName.Equals(callNameFieldName) && !fieldName.Equals(callbackFieldName))
                     {
                         var valueOfField = context.Request.Form[fieldName.ToString()];
 
@@ -571,7 +572,7 @@ namespace IXNETRO.Library.Web.Handlers
                 {
                     var fieldName = context.Request.QueryString.AllKeys[i];
 
-                    if (!fieldName.Equals(callNameFieldName) && !fieldName.Equals(callbackFieldName))
+                    if (fieldName != null && !fieldName.Equals(callNameFieldName) && !fieldName.Equals(callbackFieldName))
                     {
                         var valueOfField = context.Request.QueryString[fieldName.ToString()];
 
@@ -740,12 +741,10 @@ namespace IXNETRO.Library.Web.Handlers
                     XmlSerializerNamespaces xsns = new XmlSerializerNamespaces();
                     xsns.Add("IXNETRO", "http://www.vendor.example");
 
-                    XmlTextWriter xtw = new XmlTextWriter(ms, Encoding.UTF8);
+                    XmlTextWriter xtw = new XmlTextWriter(ms, new UTF8Encoding(false));
                     xs.Serialize(xtw, objectToSerialize, xsns);
                     UTF8Encoding encoding = new UTF8Encoding();
-                    // Reads the bytes after serialization; UTF8Encoding built with no arguments
-                    // does not emit a BOM, but the writer may already have written one at the
-                    // start of the stream.
+                    // Reads the bytes after serialization; the writer's encoding emits no BOM.
                     ms = (MemoryStream)xtw.BaseStream;
                     result = encoding.GetString(ms.ToArray());
 
