@@ -92,12 +92,14 @@ namespace IXNETRO.Library.BLL
             }
         }
         /// <summary>
-        /// Reads are not locked, so they can run while another thread is adding or removing under
-        /// the lock.
+        /// Reads take the same lock as the writes, so they never see the Dictionary mid-change.
         /// </summary>
         public override bool ContainsKey(params string[] keys)
         {
-            return m_cacheContainer.ContainsKey(GetByKey(keys));
+            lock (m_cacheContainer)
+            {
+                return m_cacheContainer.ContainsKey(GetByKey(keys));
+            }
         }
         public override void Clear()
         {
@@ -110,9 +112,8 @@ namespace IXNETRO.Library.BLL
         {
             lock (m_cacheContainer)
             {
-                // StartsWith here is culture-sensitive and case-sensitive, unlike the
-                // case-insensitive key comparer.
-                foreach (var data in (from k in m_cacheContainer where k.Key.StartsWith(prefix) select k).ToArray())
+                // StartsWith ignores case, as the key comparer does.
+                foreach (var data in (from k in m_cacheContainer where k.Key.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase) select k).ToArray())
                 {
                     m_cacheContainer.Remove(data.Key);
                 }
@@ -125,9 +126,12 @@ namespace IXNETRO.Library.BLL
             {
                 CacheItem _cache;
 
-                if (!m_cacheContainer.TryGetValue(GetByKey(keys), out _cache))
+                lock (m_cacheContainer)
                 {
-                    return null;
+                    if (!m_cacheContainer.TryGetValue(GetByKey(keys), out _cache))
+                    {
+                        return null;
+                    }
                 }
 
                 // Reading Value refreshes the item's last access time, which pushes back sliding
