@@ -27,6 +27,7 @@ namespace IXNETRO.Library.Tests
             Assert.Equal(false, entry.Properties["AccessWrite"].Value);
             Assert.Equal("home.html", entry.Properties["DefaultDoc"].Value);
             Assert.Equal("/srv/shop", new DirectoryEntry("IIS://sites/W3SVC/2/Root").Properties["Path"].Value);
+            Assert.Contains(IIS.ListFolders("sites", "", IISType.Site, IISVersion.IIS6), listed => listed.SiteName == "Shop");
 
             Assert.True(IIS.DeleteWebSite(site, IISVersion.IIS6));
             Assert.False(DirectoryEntry.Exists("IIS://sites/W3SVC/2"));
@@ -74,7 +75,7 @@ namespace IXNETRO.Library.Tests
 
             var maps = (object[])new DirectoryEntry("IIS://apps/W3SVC/1/Root/app6").Properties["ScriptMaps"].Value;
             Assert.Equal(3, maps.Length);
-            Assert.Equal(@".aspx,C:\Windows\Microsoft.NET\Framework\v4.0.30128\aspnet_isapi.dll,1,GET,HEAD,POST,DEBUG", maps[0]);
+            Assert.Equal(@".aspx,C:\Windows\Microsoft.NET\Framework\v4.0.30319\aspnet_isapi.dll,1,GET,HEAD,POST,DEBUG", maps[0]);
             Assert.Equal(@".asp,C:\Windows\system32\inetsrv\asp.dll,5,GET,HEAD,POST", maps[2]);
             Assert.Null(new DirectoryEntry("IIS://apps/W3SVC/1/Root/app7").Properties["ScriptMaps"].Value);
         }
@@ -87,6 +88,8 @@ namespace IXNETRO.Library.Tests
             Assert.Equal("Classic", pool.Properties["managedPipelineMode"].Value);
             Assert.Equal("v4.0", pool.Properties["managedRuntimeVersion"].Value);
             Assert.False(IIS.CreateAppPool("pools", "Pool4", IISVersion.IIS7, IISAppMode.Integrated, IISFrameworkVersion.V2_0));
+            Assert.True(IIS.CreateAppPool("pools", "Static", IISVersion.IIS7, IISAppMode.Integrated, IISFrameworkVersion.NO_MANAGED_CODE));
+            Assert.Equal("", new DirectoryEntry("IIS://pools/W3SVC/AppPools/Static").Properties["managedRuntimeVersion"].Value);
 
             Assert.True(IIS.DeleteAppPool("pools", "Pool4", IISVersion.IIS7));
             Assert.False(DirectoryEntry.Exists("IIS://pools/W3SVC/AppPools/Pool4"));

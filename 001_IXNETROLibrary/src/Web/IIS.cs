@@ -116,7 +116,7 @@ namespace IXNETRO.Library.Web
         /// Builds this entry's ScriptMaps from its parent's. In each string entry, only the version
         /// folder after "Microsoft.NET\Framework\" is swapped. For example,
         /// "...\Microsoft.NET\Framework\v2.0.50727\aspnet_isapi.dll" with V4_0 becomes
-        /// "...\Framework\v4.0.30128\aspnet_isapi.dll".
+        /// "...\Framework\v4.0.30319\aspnet_isapi.dll".
         /// </summary>
         private static void ChangeFrameworkVersion(ref DirectoryEntry directoryEntry, IISFrameworkVersion iisFrameworkVersion)
         {
@@ -143,7 +143,7 @@ namespace IXNETRO.Library.Web
                     newFrameworkName = "v2.0.50727";
                     break;
                 case IISFrameworkVersion.V4_0:
-                    newFrameworkName = "v4.0.30128";
+                    newFrameworkName = "v4.0.30319";
                     break;
                 // NO_MANAGED_CODE returns before ScriptMaps is assigned, so the entry keeps
                 // whatever mappings it already has.
@@ -298,8 +298,10 @@ namespace IXNETRO.Library.Web
                     // The new child is committed before its container; both must succeed for the
                     // call to return true.
                     directoryDE.CommitChanges();
+                    directoryDE.Close();
 
                     siteCollection.CommitChanges();
+                    siteCollection.Close();
                 }
                 catch (Exception x)
                 {
@@ -368,11 +370,10 @@ namespace IXNETRO.Library.Web
                         {
                             var temp = new WebSite();
                             temp.DirectoryName = root.Name;
-                            // Indexing [0] throws when a child has no Path or AppFriendlyName. The
-                            // exception ends the loop and goes to the catch, and the entries added
-                            // so far are still returned.
-                            temp.PhysicalPath = root.Properties["Path"][0].ToString();
-                            temp.AppFriendlyName = root.Properties["AppFriendlyName"][0].ToString();
+                            // A child with no Path or AppFriendlyName, such as a site, gets an
+                            // empty string.
+                            temp.PhysicalPath = Convert.ToString(root.Properties["Path"].Value);
+                            temp.AppFriendlyName = Convert.ToString(root.Properties["AppFriendlyName"].Value);
 
                             temp.IISPath = root.Path;
                             // Convert.ToString turns a missing ServerComment into an empty string,
@@ -461,7 +462,10 @@ namespace IXNETRO.Library.Web
 
                 }
             }
-            catch { }
+            catch (Exception x)
+            {
+                _lastError = x.Message;
+            }
 
             return false;
         }
@@ -481,6 +485,7 @@ namespace IXNETRO.Library.Web
                 DirectoryEntry siteCollection = new DirectoryEntry(ipAppPool);
                 DirectoryEntry site = siteCollection.Children.Add(appPoolName, "IIsApplicationPool");
                 site.CommitChanges();
+                site.Close();
 
                 site = new DirectoryEntry(ipAppPool + "/" + appPoolName);
                 // Values are written as strings, including the auto-start flag.
@@ -506,16 +511,21 @@ namespace IXNETRO.Library.Web
                             runTime = "v4.0";
                             break;
                         case IISFrameworkVersion.NO_MANAGED_CODE:
-                            runTime = "No Managed Code";
+                            runTime = "";
                             break;
                     }
                     site.Properties["managedRuntimeVersion"].Value = runTime;
                 }
                 site.CommitChanges();
+                site.Close();
+                siteCollection.Close();
 
                 return true;
             }
-            catch { }
+            catch (Exception x)
+            {
+                _lastError = x.Message;
+            }
             return false;
         }
 
