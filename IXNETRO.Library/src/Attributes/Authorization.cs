@@ -14,7 +14,7 @@ namespace IXNETRO.Library.Attributes
             get
             {
                 // The lowest value makes this check run before other attributes.
-                return -999999; //執行之前執行
+                return -999999;
             }
         }
 

@@ -58,7 +58,6 @@ namespace IXNETRO.Library.Web.Handlers
 
                         try
                         {
-                            AjaxAtribute NullAjaxAtribute = null;
                             Func<object, AjaxAtribute> FuncReturnAjaxAtribute = (object t) =>
                             {
                                 try
@@ -67,11 +66,11 @@ namespace IXNETRO.Library.Web.Handlers
                                     return new AjaxAtribute(attr.WebName, attr.GenerateJavaScriptMethod);
                                 }
                                 catch { }
-                                return NullAjaxAtribute;
+                                return null;
                             };
 
-                            var types1 = types.Select(ajaxAtribute => new { Type = ajaxAtribute, AjaxAtribute = FuncReturnAjaxAtribute(ajaxAtribute.GetCustomAttributes(typeof(AjaxAtribute), true).FirstOrDefault()), Methods = ajaxAtribute.GetMethods().Where(ajx => ajx.GetCustomAttributes(typeof(AjaxMethod), true).Length > 0) });
-                            foreach (var a in types1)
+                            var ajaxTypes = types.Select(tp => new { Type = tp, AjaxAtribute = FuncReturnAjaxAtribute(tp.GetCustomAttributes(typeof(AjaxAtribute), true).FirstOrDefault()), Methods = tp.GetMethods().Where(ajx => ajx.GetCustomAttributes(typeof(AjaxMethod), true).Length > 0) });
+                            foreach (var a in ajaxTypes)
                             {
                                 foreach (var m in a.Methods)
                                 {
@@ -123,10 +122,10 @@ namespace IXNETRO.Library.Web.Handlers
                         AssemblyCompanyAttribute modulo = asm.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false).FirstOrDefault() as AssemblyCompanyAttribute;
                         try
                         {
-                            var lst = IXNETRO.Library.BLL.Parameter.GetCompanyToIgnore;
+                            var companiesToIgnore = IXNETRO.Library.BLL.Parameter.GetCompanyToIgnore;
                             // An assembly without AssemblyCompanyAttribute has no company to
                             // ignore, so only the assembly list below can leave it out.
-                            if (modulo != null && lst.Where(company => modulo.Company.ToLower().Contains(company)).Count() > 0 && !string.IsNullOrEmpty(modulo.Company.Trim()))
+                            if (modulo != null && companiesToIgnore.Where(company => modulo.Company.ToLower().Contains(company)).Count() > 0 && !string.IsNullOrEmpty(modulo.Company.Trim()))
                                 continue;
 
                             // A non-empty assembly list acts as a whitelist matched by substring
@@ -134,8 +133,8 @@ namespace IXNETRO.Library.Web.Handlers
                             // not excluded by company.
                             if (IXNETRO.Library.BLL.Parameter.GetAssemblies.Count() > 0)
                             {
-                                var lst2 = IXNETRO.Library.BLL.Parameter.GetAssemblies;
-                                if (lst2.Where(assembly => asm.GetName().Name.ToLower().Contains(assembly)).Count() > 0)
+                                var assemblyNames = IXNETRO.Library.BLL.Parameter.GetAssemblies;
+                                if (assemblyNames.Where(assembly => asm.GetName().Name.ToLower().Contains(assembly)).Count() > 0)
                                     _return.Add(asm);
                             }
                             else
@@ -298,8 +297,7 @@ namespace IXNETRO.Library.Web.Handlers
                                 AddHeaderIXNETRO("Call_AnotherWebHandler_" + webHand.HandlerName, "called at " + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fffff"));
                                 var types = Assembly.Load(webHand.AssemblyName).GetTypes();
                                 var type = types.Where(h => h.Name.ToLower() == webHand.HandlerName.ToLower()).FirstOrDefault();
-                                Type[] typesExpr = new Type[0];
-                                var typeConstructor = type.GetConstructor(typesExpr);
+                                var typeConstructor = type.GetConstructor(Type.EmptyTypes);
 
                                 if (webHand.HandlerType.Equals("ihttphandlerfactory"))
                                 {
@@ -348,8 +346,8 @@ namespace IXNETRO.Library.Web.Handlers
                             AddHeaderIXNETRO("Parameters_Parsed", "Parameters parsed at " + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fffff"));
                             object retorno = ExecuteAjaxMethod(ajMethodItem.Method, ixnetroAjxWebPropt.ParametersParsed);
                             AddHeaderIXNETRO("Method_Invoked", "Method invoked at " + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fffff"));
-                            var xrayAux = Serialize(retorno, ajMethodItem.AjaxMethod.ResponseType, ajMethodItem.AjaxMethod.RequestType, ajMethodItem.AjaxMethod.IgnoreNullData, ajMethodItem.AjaxMethod.Indented, ixnetroAjxWebPropt.CallBackName);
-                            context.Response.Write(xrayAux);
+                            var serialized = Serialize(retorno, ajMethodItem.AjaxMethod.ResponseType, ajMethodItem.AjaxMethod.RequestType, ajMethodItem.AjaxMethod.IgnoreNullData, ajMethodItem.AjaxMethod.Indented, ixnetroAjxWebPropt.CallBackName);
+                            context.Response.Write(serialized);
                             AddHeaderIXNETRO("Return_Data", "Returns serialized data at " + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fffff"));
                         }
                         else
@@ -369,7 +367,6 @@ namespace IXNETRO.Library.Web.Handlers
                                 if (types == null)
                                     continue;
 
-                                AjaxAtribute NullAjaxAtribute = null;
                                 Func<object, AjaxAtribute> FuncReturnAjaxAtribute = (object t) =>
                                 {
                                     try
@@ -378,12 +375,12 @@ namespace IXNETRO.Library.Web.Handlers
                                         return new AjaxAtribute(attr.WebName, attr.GenerateJavaScriptMethod);
                                     }
                                     catch { }
-                                    return NullAjaxAtribute;
+                                    return null;
                                 };
                                 try
                                 {
-                                    var types1 = types.Select(x => new { Tip = x, IXNETROAtributo = FuncReturnAjaxAtribute(x.GetCustomAttributes(typeof(AjaxAtribute), true).FirstOrDefault()) }).Where(r => r.IXNETROAtributo.WebName.ToLower() == ixnetroAjxWebPropt.ClassName.ToLower() || (r.IXNETROAtributo.WebName.Trim().ToLower() == "" && r.Tip.Name.ToLower() == ixnetroAjxWebPropt.ClassName.ToLower())).FirstOrDefault();
-                                    tipo = types1 != null ? types1.Tip : null;
+                                    var ajaxType = types.Select(x => new { Tip = x, IXNETROAtributo = FuncReturnAjaxAtribute(x.GetCustomAttributes(typeof(AjaxAtribute), true).FirstOrDefault()) }).Where(r => r.IXNETROAtributo.WebName.ToLower() == ixnetroAjxWebPropt.ClassName.ToLower() || (r.IXNETROAtributo.WebName.Trim().ToLower() == "" && r.Tip.Name.ToLower() == ixnetroAjxWebPropt.ClassName.ToLower())).FirstOrDefault();
+                                    tipo = ajaxType != null ? ajaxType.Tip : null;
 
                                 }
                                 catch (Exception exc)
@@ -397,7 +394,8 @@ namespace IXNETRO.Library.Web.Handlers
                                 {
                                     AddHeaderIXNETRO("Class_Found", "Class found at " + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fffff"));
 
-                                    //Existe a chance de ter muitos metodos para chamar com o mesmo ixnetroAjxWebPropt.MethodName
+                                    // Several methods may answer to the same ixnetroAjxWebPropt.MethodName; the first one
+                                    // found is called.
 
                                     try
                                     {
@@ -435,8 +433,8 @@ namespace IXNETRO.Library.Web.Handlers
                                         Services.Cache.Add(IXNETROAjaxCacheType.AjaxHashMethod, ajaxItem, ajaxItem.Key);
                                         string responseCallbackName = context.Request["IXNETROCallBackName"];
 
-                                        var xrayAux = Serialize(retorno, ajxConfig.ResponseType, ajxConfig.RequestType, ajxConfig.IgnoreNullData, ajxConfig.Indented, responseCallbackName);
-                                        context.Response.Write(xrayAux);
+                                        var serialized = Serialize(retorno, ajxConfig.ResponseType, ajxConfig.RequestType, ajxConfig.IgnoreNullData, ajxConfig.Indented, responseCallbackName);
+                                        context.Response.Write(serialized);
 
                                         AddHeaderIXNETRO("Return_Data", "Returns serialized data at " + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fffff"));
 
@@ -480,8 +478,7 @@ namespace IXNETRO.Library.Web.Handlers
                             AddHeaderIXNETRO("Call_AnotherWebHandler_" + webHand.HandlerName, "called at " + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fffff"));
                             var types = Assembly.Load(webHand.AssemblyName).GetTypes();
                             var type = types.Where(h => h.Name.ToLower() == webHand.HandlerName.ToLower()).FirstOrDefault();
-                            Type[] typesExpr = new Type[0];
-                            var typeConstructor = type.GetConstructor(typesExpr);
+                            var typeConstructor = type.GetConstructor(Type.EmptyTypes);
 
                             if (webHand.HandlerType.Equals("ihttphandlerfactory"))
                             {
@@ -529,7 +526,8 @@ namespace IXNETRO.Library.Web.Handlers
         private void ParseWebParameters(ref BasicAjaxMethodProperties basicAjaxMethodProperties)
         {
 
-            //Eu desordeno as listas e depois coloco na ordenadas pelas posicoes, pois eu trocava uma pela outra e dava erro
+            // The two lists are joined by name and then ordered by position; taken in list order, one
+            // parameter could be passed in place of another.
             basicAjaxMethodProperties.ParametersParsed = (from p in basicAjaxMethodProperties.Parameters
                                                           join pW in basicAjaxMethodProperties.ParametersWeb on p.Name.ToLower() equals pW.Name.ToLower()
                                                           select new { p, pW }).OrderBy(a => a.p.Position).Select(a => Parser(a.p.Type, a.pW.Value)).ToArray();
@@ -557,7 +555,7 @@ namespace IXNETRO.Library.Web.Handlers
                     // method as parameters.
                     if (fieldName != null && !fieldName.Equals(callNameFieldName) && !fieldName.Equals(callbackFieldName))
                     {
-                        var valueOfField = context.Request.Form[fieldName.ToString()];
+                        var valueOfField = context.Request.Form[fieldName];
 
                         // Position is the index within its own collection, so form, query and file
                         // entries can share positions; matching later is by name only.
@@ -574,7 +572,7 @@ namespace IXNETRO.Library.Web.Handlers
 
                     if (fieldName != null && !fieldName.Equals(callNameFieldName) && !fieldName.Equals(callbackFieldName))
                     {
-                        var valueOfField = context.Request.QueryString[fieldName.ToString()];
+                        var valueOfField = context.Request.QueryString[fieldName];
 
                         IXNETRO.Library.Entities.Parameter p = new IXNETRO.Library.Entities.Parameter(fieldName, valueOfField, i, "string", typeof(string));
                         basicAjaxMethodProperties.ParametersWeb.Add(p);
@@ -633,7 +631,7 @@ namespace IXNETRO.Library.Web.Handlers
 
             // Static invoke only: the null target means every matched method must be static, or
             // Invoke throws and the outer catch reports it as an error header.
-            var retorno = method.Invoke(null, parameters); //Aqui eu chamo o webservice
+            var retorno = method.Invoke(null, parameters);
             foreach (CacheResult cacheResult in functionVerificatoins.OfType<CacheResult>())
                 Services.Cache.Add(cacheResult.ContainerType, retorno, CacheResult.GetKeyPrefix(method) + CacheResult.GetKey(parameters));
             return retorno;
@@ -743,10 +741,8 @@ namespace IXNETRO.Library.Web.Handlers
 
                     XmlTextWriter xtw = new XmlTextWriter(ms, new UTF8Encoding(false));
                     xs.Serialize(xtw, objectToSerialize, xsns);
-                    UTF8Encoding encoding = new UTF8Encoding();
                     // Reads the bytes after serialization; the writer's encoding emits no BOM.
-                    ms = (MemoryStream)xtw.BaseStream;
-                    result = encoding.GetString(ms.ToArray());
+                    result = Encoding.UTF8.GetString(ms.ToArray());
 
                     break;
             }
@@ -775,17 +771,17 @@ namespace IXNETRO.Library.Web.Handlers
         /// <returns>The deserialized instance.</returns>
         public object Deserialize(string jsonText, Type valueType)
         {
-            var svz = new JsonSerializer();
-            svz.NullValueHandling = NullValueHandling.Ignore;
+            var serializer = new JsonSerializer();
+            serializer.NullValueHandling = NullValueHandling.Ignore;
             // Replace builds new collections instead of adding to ones the type's constructor
             // created.
-            svz.ObjectCreationHandling = ObjectCreationHandling.Replace;
-            svz.MissingMemberHandling = MissingMemberHandling.Ignore;
-            svz.ReferenceLoopHandling = ReferenceLoopHandling.Ignore;
-            StringReader str = new StringReader(jsonText);
-            JsonTextReader re = new JsonTextReader(str);
-            var retornar = svz.Deserialize(re, valueType);
-            re.Close();
+            serializer.ObjectCreationHandling = ObjectCreationHandling.Replace;
+            serializer.MissingMemberHandling = MissingMemberHandling.Ignore;
+            serializer.ReferenceLoopHandling = ReferenceLoopHandling.Ignore;
+            StringReader stringReader = new StringReader(jsonText);
+            JsonTextReader jsonReader = new JsonTextReader(stringReader);
+            var retornar = serializer.Deserialize(jsonReader, valueType);
+            jsonReader.Close();
             return retornar;
         }
         #endregion
@@ -803,8 +799,7 @@ namespace IXNETRO.Library.Web.Handlers
         {
             // Routing gets a fresh handler for each request; the method table is static and shared
             // across them.
-            AjaxHandler Aj = new AjaxHandler();
-            return Aj;
+            return new AjaxHandler();
         }
 
         #endregion
