@@ -516,8 +516,6 @@ function __MTNtoSource(obj, debug)
         {
             try
             {
-                var lURL = HostName;
-                var lExt = Parameter.GetAjaxExtension;
                 var strScripts = new StringBuilder();
                 var generateScripts = false;
 
@@ -531,18 +529,14 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
 
                 if (!string.IsNullOrEmpty(Modules))
                 {
-                    var tmpModules = Modules.Split(',');
-
-                    modules = tmpModules.Select(mo => mo.Trim()).ToList();
+                    modules = Modules.Split(',').Select(mo => mo.Trim()).ToList();
                 }
 
                 var methods = new List<string>();
 
                 if (!string.IsNullOrEmpty(Methods))
                 {
-                    var tmpMethods = Methods.Split(',');
-
-                    methods = tmpMethods.Select(me => me.Trim()).ToList();
+                    methods = Methods.Split(',').Select(me => me.Trim()).ToList();
                 }
 
                 var assembliesFiltered = AppDomain.CurrentDomain.GetAssemblies().Where(i => i.ManifestModule.ScopeName != ("RefEmit_InMemoryManifestModule"));
@@ -590,12 +584,12 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
                             {
                                 generateScripts = true;
 
-                                var x = objType.GetCustomAttributes(typeof(AjaxAtribute), true).Select(i => i as AjaxAtribute).Where(i => i.GenerateJavaScriptMethod).FirstOrDefault();
+                                var ajaxAtribute = objType.GetCustomAttributes(typeof(AjaxAtribute), true).Select(i => i as AjaxAtribute).Where(i => i.GenerateJavaScriptMethod).FirstOrDefault();
 
-                                var nameOfClass = string.IsNullOrEmpty(x.WebName) ? objType.Name : x.WebName;
+                                var nameOfClass = string.IsNullOrEmpty(ajaxAtribute.WebName) ? objType.Name : ajaxAtribute.WebName;
                                 var partEnterprisePrefix = !string.IsNullOrEmpty(EnterprisePrefix) ? EnterprisePrefix + "." : "";
 
-                                //cehcking the module alowed
+                                //checking that the module is allowed
                                 if (modules.Count > 0)
                                 {
                                     if (modules.Where(v => v.Equals(nameOfClass)).Count() == 0)
@@ -615,11 +609,11 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
 
                                 foreach (var method in objType.GetMethods().Distinct())
                                 {
-                                    var method1 = method.GetCustomAttributes(typeof(AjaxMethod), true).Select(i => i as AjaxMethod).FirstOrDefault();
+                                    var ajaxMethod = method.GetCustomAttributes(typeof(AjaxMethod), true).Select(i => i as AjaxMethod).FirstOrDefault();
 
-                                    if (method1 != null)
+                                    if (ajaxMethod != null)
                                     {
-                                        var nameOfMethod = method1.UseVirtualName ? method1.CallName : method.Name;
+                                        var nameOfMethod = ajaxMethod.UseVirtualName ? ajaxMethod.CallName : method.Name;
 
                                         if (methods.Count > 0)
                                         {
@@ -632,10 +626,10 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
 
                                             var possibilites = methodPossibilites.Split('|');
 
-                                            AdjustScriptMethodByDemand(ref method1, possibilites);
+                                            AdjustScriptMethodByDemand(ref ajaxMethod, possibilites);
                                         }
 
-                                        if (method1.GenerateJavaScriptMethod)
+                                        if (ajaxMethod.GenerateJavaScriptMethod)
                                         {
                                             if (!ListKeys.Contains(nameOfMethod))
                                             {
@@ -644,7 +638,7 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
 
                                             var parameters = method.GetParameters().Where(mt => !mt.IsRetval).OrderBy(mt => mt.Position).Select(mt => new EntityParameter(mt.Name, "", mt.Position, mt.ParameterType.Name, mt.ParameterType)).ToList();
 
-                                            CreateFunction(ref strScripts, method1, nameOfClass, nameOfMethod, parameters);
+                                            CreateFunction(ref strScripts, ajaxMethod, nameOfClass, nameOfMethod, parameters);
                                         }
                                     }
                                 }
@@ -760,9 +754,7 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
 
                     var responseFromServer = "l_ixnetro_ResponseFrom" + nameOfMethod;
                     retValue = "eval(\'var " + responseFromServer + " = \' + " + _jqueryprefix + "(this).contents().find(\'body\').html() + \';\');";
-                    var strFunction = retValue;
-
-                    retValue = strFunction + lineBreak4 + "l_ixnetro_callback(" + responseFromServer + ");";
+                    retValue += lineBreak4 + "l_ixnetro_callback(" + responseFromServer + ");";
 
                     break;
                 case ResponseType.Xml:
@@ -909,10 +901,10 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
             var lineBreak2 = "\n\t\t\t ";
             var lineBreak3 = "\n\t\t\t\t ";
             const string inputField = "IXNETROAjaxCallName";
-            var method = htmlInput + inputField;
+            var callNameInput = htmlInput + inputField;
 
-            strScriptsAux.Append(lineBreak2 + "var " + method + " = " + _jqueryprefix + "(\"" + "<input type=hidden\'\' name=\'" + inputField + "\' id\'" + method + "\' value=\'" + nameOfMethod + "\' /> \");");
-            strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + method + ").appendTo(l_ixnetro_form);");
+            strScriptsAux.Append(lineBreak2 + "var " + callNameInput + " = " + _jqueryprefix + "(\"" + "<input type=hidden\'\' name=\'" + inputField + "\' id\'" + callNameInput + "\' value=\'" + nameOfMethod + "\' /> \");");
+            strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + callNameInput + ").appendTo(l_ixnetro_form);");
 
             foreach (var parameter in parameters.OrderBy(i => i.Position))
             {
@@ -925,17 +917,17 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
                     strScripts.AppendFormat(",{0}", parameter.Name);
                 }
 
-                var htmlinput = htmlInput + parameter.Name;
+                var parameterInput = htmlInput + parameter.Name;
 
                 if (parameter.TypeName == "HttpPostedFile")
                 {
                     strScripts.AppendFormat("Id");
 
-                    strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "  = " + _jqueryprefix + "(\'#\' + " + parameter.Name + "Id);");
-                    strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "New  = " + _jqueryprefix + "(" + htmlinput + ").clone();");
-                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").before(" + htmlinput + "New);");
-                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").attr(\'name\',\'" + parameter.Name + "\');");
-                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").appendTo( l_ixnetro_form);");
+                    strScriptsAux.Append(lineBreak2 + "var " + parameterInput + "  = " + _jqueryprefix + "(\'#\' + " + parameter.Name + "Id);");
+                    strScriptsAux.Append(lineBreak2 + "var " + parameterInput + "New  = " + _jqueryprefix + "(" + parameterInput + ").clone();");
+                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + parameterInput + ").before(" + parameterInput + "New);");
+                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + parameterInput + ").attr(\'name\',\'" + parameter.Name + "\');");
+                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + parameterInput + ").appendTo( l_ixnetro_form);");
                 }
                 else if (!parameter.TypeName.IsPrimitive_IXNETRO())
                 {
@@ -946,13 +938,13 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
                     strScriptsAux.Append(lineBreak2 + "if(typeof " + parameter.Name + " !== 'string')" + lineBreak2 + "{");
                     strScriptsAux.Append(lineBreak3 + lReferenceVariable + @" = __MTNtoSource(" + parameter.Name + ");" + lineBreak2 + "}");
                     strScriptsAux.Append(lineBreak2 + "else " + lineBreak3 + lReferenceVariable + @"= " + parameter.Name + @";");
-                    strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + htmlinput + "\' />\").val(" + lReferenceVariable + ");");
-                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").appendTo( l_ixnetro_form);");
+                    strScriptsAux.Append(lineBreak2 + "var " + parameterInput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + parameterInput + "\' />\").val(" + lReferenceVariable + ");");
+                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + parameterInput + ").appendTo( l_ixnetro_form);");
                 }
                 else
                 {
-                    strScriptsAux.Append(lineBreak2 + "var " + htmlinput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + htmlinput + "\' />\").val(" + parameter.Name + ");");
-                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + htmlinput + ").appendTo( l_ixnetro_form);");
+                    strScriptsAux.Append(lineBreak2 + "var " + parameterInput + "  = " + _jqueryprefix + "(\"" + "<input type=\'hidden\' name=\'" + parameter.Name + "\' id=\'" + parameterInput + "\' />\").val(" + parameter.Name + ");");
+                    strScriptsAux.Append(lineBreak2 + _jqueryprefix + "(" + parameterInput + ").appendTo( l_ixnetro_form);");
                 }
             }
 
@@ -962,7 +954,6 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
         private StringBuilder CreateParmsGet(ref StringBuilder strScripts, string nameOfClass, string nameOfMethod, string parmCallback, List<EntityParameter> parameters, ref StringBuilder strScriptsAux)
         {
             var strParams = new StringBuilder();
-            var htmlInput = "ixnetroInput" + nameOfMethod;
             var lineBreak2 = "\n\t\t\t ";
             var lineBreak3 = "\n\t\t\t\t ";
 
@@ -1004,7 +995,6 @@ if(" + EnterprisePrefix + " == undefined || " + EnterprisePrefix + " == null) va
             var strScriptsAux = new StringBuilder();
             var lineBreak2 = "\n\t\t\t ";
             var lineBreak3 = "\n\t\t\t\t ";
-            var htmlInput = "ixnetroInput" + nameOfMethod;
             bool firstParameter = true;
 
             foreach (var parameter in parameters.OrderBy(i => i.Position))
