@@ -251,7 +251,6 @@ namespace IXNETRO.Library.Web
             }
             else
             {
-                string strClass = "IIsWebVirtualDir";
                 try
                 {
 
@@ -259,7 +258,7 @@ namespace IXNETRO.Library.Web
                     // The cache is loaded before the child is added so that the Children
                     // collection reflects the current metabase.
                     siteCollection.RefreshCache();
-                    DirectoryEntry directoryDE = siteCollection.Children.Add(siteOrDirectory.DirectoryName, strClass);
+                    DirectoryEntry directoryDE = siteCollection.Children.Add(siteOrDirectory.DirectoryName, IISWEBVIRTUALDIRECTORY);
 
                     directoryDE.Properties["Path"][0] = siteOrDirectory.PhysicalPath;
                     directoryDE.Properties["AppFriendlyName"][0] = siteOrDirectory.AppFriendlyName;
@@ -363,39 +362,35 @@ namespace IXNETRO.Library.Web
                 if (IsExist(strIISPath))
                 {
                     DirectoryEntry de = new DirectoryEntry(strIISPath);
-                    DirectoryEntries download = de.Children;
-
-                    foreach (DirectoryEntry root in download)
+                    foreach (DirectoryEntry root in de.Children)
                     {
-                        {
-                            var temp = new WebSite();
-                            temp.DirectoryName = root.Name;
-                            // A child with no Path or AppFriendlyName, such as a site, gets an
-                            // empty string.
-                            temp.PhysicalPath = Convert.ToString(root.Properties["Path"].Value);
-                            temp.AppFriendlyName = Convert.ToString(root.Properties["AppFriendlyName"].Value);
+                        var folder = new WebSite();
+                        folder.DirectoryName = root.Name;
+                        // A child with no Path or AppFriendlyName, such as a site, gets an
+                        // empty string.
+                        folder.PhysicalPath = Convert.ToString(root.Properties["Path"].Value);
+                        folder.AppFriendlyName = Convert.ToString(root.Properties["AppFriendlyName"].Value);
 
-                            temp.IISPath = root.Path;
-                            // Convert.ToString turns a missing ServerComment into an empty string,
-                            // and Convert.ToBoolean turns missing flags into false.
-                            temp.SiteName = Convert.ToString(root.Properties["ServerComment"].Value);
+                        folder.IISPath = root.Path;
+                        // Convert.ToString turns a missing ServerComment into an empty string,
+                        // and Convert.ToBoolean turns missing flags into false.
+                        folder.SiteName = Convert.ToString(root.Properties["ServerComment"].Value);
 
-                            temp.HasBrowseAccess = Convert.ToBoolean(root.Properties["EnableDirBrowsing"].Value);
-                            temp.HasExecuteAccess = Convert.ToBoolean(root.Properties["AccessExecute"].Value);
-                            temp.HasReadAccess = Convert.ToBoolean(root.Properties["AccessRead"].Value);
-                            temp.HasWriteAccess = Convert.ToBoolean(root.Properties["AccessWrite"].Value);
+                        folder.HasBrowseAccess = Convert.ToBoolean(root.Properties["EnableDirBrowsing"].Value);
+                        folder.HasExecuteAccess = Convert.ToBoolean(root.Properties["AccessExecute"].Value);
+                        folder.HasReadAccess = Convert.ToBoolean(root.Properties["AccessRead"].Value);
+                        folder.HasWriteAccess = Convert.ToBoolean(root.Properties["AccessWrite"].Value);
 
-                            temp.IsAnonymousAccessAllow = Convert.ToBoolean(root.Properties["AuthAnonymous"].Value);
-                            temp.IsBasicAuthentication = Convert.ToBoolean(root.Properties["AuthBasic"].Value);
-                            temp.IsNTLMAuthentication = Convert.ToBoolean(root.Properties["AuthNTLM"].Value);
+                        folder.IsAnonymousAccessAllow = Convert.ToBoolean(root.Properties["AuthAnonymous"].Value);
+                        folder.IsBasicAuthentication = Convert.ToBoolean(root.Properties["AuthBasic"].Value);
+                        folder.IsNTLMAuthentication = Convert.ToBoolean(root.Properties["AuthNTLM"].Value);
 
-                            temp.AspEnableParentPaths = Convert.ToBoolean(root.Properties["AspEnableParentPaths"].Value);
+                        folder.AspEnableParentPaths = Convert.ToBoolean(root.Properties["AspEnableParentPaths"].Value);
 
-                            temp.EnableDefaultDoc = Convert.ToBoolean(root.Properties["EnableDefaultDoc"].Value);
-                            temp.DefaultDoc = Convert.ToString(root.Properties["DefaultDoc"].Value);
+                        folder.EnableDefaultDoc = Convert.ToBoolean(root.Properties["EnableDefaultDoc"].Value);
+                        folder.DefaultDoc = Convert.ToString(root.Properties["DefaultDoc"].Value);
 
-                            list.Add(temp);
-                        }
+                        list.Add(folder);
                     }
                 }
             }
@@ -437,7 +432,7 @@ namespace IXNETRO.Library.Web
 
         public static bool DeleteWebSite(WebSite webSite, IISVersion IISVersionNumber)
         {
-            var directoryName = webSite.SiteName;
+            var siteName = webSite.SiteName;
 
             string strIISPath = GenerateIISPath(webSite, IISType.Site, IISVersionNumber);
 
@@ -447,7 +442,7 @@ namespace IXNETRO.Library.Web
                 {
                     // An unknown site name is turned into an exception so that it ends in the same
                     // false result as any other failure.
-                    string websiteID = GetWebSiteID(strIISPath, directoryName);
+                    string websiteID = GetWebSiteID(strIISPath, siteName);
                     if (string.IsNullOrEmpty(websiteID))
                     {
                         throw new Exception("Website not exist.");
@@ -479,22 +474,22 @@ namespace IXNETRO.Library.Web
         /// </summary>
         public static bool CreateAppPool(string server, string appPoolName, IISVersion IISVersionNumber, IISAppMode iisAppMode, IISFrameworkVersion iisFrameworkVersion)
         {
-            string ipAppPool = IISCall + server + WEBSERVICE + @"/AppPools";
+            string appPoolsPath = IISCall + server + WEBSERVICE + @"/AppPools";
             try
             {
-                DirectoryEntry siteCollection = new DirectoryEntry(ipAppPool);
-                DirectoryEntry site = siteCollection.Children.Add(appPoolName, "IIsApplicationPool");
-                site.CommitChanges();
-                site.Close();
+                DirectoryEntry appPools = new DirectoryEntry(appPoolsPath);
+                DirectoryEntry appPool = appPools.Children.Add(appPoolName, "IIsApplicationPool");
+                appPool.CommitChanges();
+                appPool.Close();
 
-                site = new DirectoryEntry(ipAppPool + "/" + appPoolName);
+                appPool = new DirectoryEntry(appPoolsPath + "/" + appPoolName);
                 // Values are written as strings, including the auto-start flag.
-                site.Properties["AppPoolAutoStart"].Value = "true";
+                appPool.Properties["AppPoolAutoStart"].Value = "true";
                 // Pipeline mode and runtime version are set only for IIS7; other versions get just
                 // the auto-start setting.
                 if (IISVersionNumber == IISVersion.IIS7)
                 {
-                    site.Properties["managedPipelineMode"].Value = iisAppMode == IISAppMode.Integrated ? "Integrated" : "Classic";
+                    appPool.Properties["managedPipelineMode"].Value = iisAppMode == IISAppMode.Integrated ? "Integrated" : "Classic";
                     string runTime = "";
                     switch (iisFrameworkVersion)
                     {
@@ -514,11 +509,11 @@ namespace IXNETRO.Library.Web
                             runTime = "";
                             break;
                     }
-                    site.Properties["managedRuntimeVersion"].Value = runTime;
+                    appPool.Properties["managedRuntimeVersion"].Value = runTime;
                 }
-                site.CommitChanges();
-                site.Close();
-                siteCollection.Close();
+                appPool.CommitChanges();
+                appPool.Close();
+                appPools.Close();
 
                 return true;
             }
@@ -531,14 +526,14 @@ namespace IXNETRO.Library.Web
 
         public static bool DeleteAppPool(string server, string appPoolName, IISVersion IISVersionNumber)
         {
-            string ipAppPool = IISCall + server + WEBSERVICE + @"/AppPools";
+            string appPoolsPath = IISCall + server + WEBSERVICE + @"/AppPools";
             try
             {
                 // Only the AppPools container is checked. A missing pool name fails inside Delete,
                 // and that failure is swallowed to false.
-                if (IsExist(ipAppPool))
+                if (IsExist(appPoolsPath))
                 {
-                    DirectoryEntry appPool = new DirectoryEntry(ipAppPool);
+                    DirectoryEntry appPool = new DirectoryEntry(appPoolsPath);
                     appPool.Invoke("Delete", new string[] { "IIsApplicationPool", appPoolName });
                     appPool.CommitChanges();
                     appPool.Close();
